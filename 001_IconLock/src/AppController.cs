@@ -298,9 +298,9 @@ internal sealed class AppController : ApplicationContext
                 Report(toast, Strings.T("msg.saveEmpty"), true);
                 return;
             }
-            // Only a DropsMany verdict asks for confirmation. The message shows the new icon count
+            // Only a SuspiciousDrop verdict asks for confirmation. The message shows the new icon count
             // against the current layout's count, which is 0 when no current layout exists.
-            if (verdict == SaveVerdict.DropsMany &&
+            if (verdict == SaveVerdict.SuspiciousDrop &&
                 !XDialog.Confirm(owner, Strings.F("msg.saveDrop", layout.Icons.Count, Engine.CurrentLayout?.Icons.Count ?? 0), null))
                 return;
 
@@ -324,7 +324,7 @@ internal sealed class AppController : ApplicationContext
         OnEngineChanged();
         try
         {
-            var (result, plan, unknown) = await Engine.RestoreNowAsync();
+            var (result, plan, unknown) = await Engine.RestoreNowAsync(false);
             // A non-null plan means some positions could not be verified. An empty plan reports
             // that there is nothing to do; otherwise the user confirms first.
             if (plan != null)   // positions unverified: confirm, then apply partially

@@ -597,7 +597,7 @@ internal sealed class LockEngine : IDisposable
 
             // Adoption: icons that are new on the desktop (after the first stable check, e.g. after an install)
             if (Settings.AdoptNewIcons && plan.NotInLayout.Count > 0 && _previous != null &&
-                LayoutLogic.PositionsStable(_previous, snap, plan.NotInLayout.Select(i => i.Key), changeThreshold: 1))
+                LayoutLogic.PositionsStable(_previous, snap, plan.NotInLayout.Select(i => i.Key), tolerance: 1))
             {
                 layout = AdoptInto(layout, snap, plan.NotInLayout, "auto-new");
                 Log.Write("New icon(s) added to layout: " + string.Join(", ", plan.NotInLayout.Select(i => i.Name)));
@@ -608,7 +608,7 @@ internal sealed class LockEngine : IDisposable
             if (Settings.AdoptUserMoves && plan.Moves.Count > 0)
             {
                 var userKeys = LayoutLogic.UserMovedKeys(plan.Moves, snap.Icons,
-                    desktopReleased: _lastDesktopRelease, now, TimeSpan.FromSeconds(8));
+                    lastDesktopReleaseUtc: _lastDesktopRelease, now, TimeSpan.FromSeconds(8));
                 if (userKeys.Count > 0)
                 {
                     var moved = snap.Icons.Where(i => userKeys.Contains(i.Key)).ToList();

@@ -67,7 +67,11 @@ internal sealed class MainForm : Form
         KeyPreview = true;
 
         var wa = Screen.PrimaryScreen!.WorkingArea;
+#if MONO
+        float dpiScale = 1f;
+#else
         float dpiScale = DeviceDpi / 96f;
+#endif
         var wanted = new Size((int)(LogicalW * dpiScale), (int)(LogicalH * dpiScale));
         wanted = new Size(Math.Min(wanted.Width, wa.Width), Math.Min(wanted.Height, wa.Height));
         Bounds = new Rectangle(wa.X + (wa.Width - wanted.Width) / 2, wa.Y + (wa.Height - wanted.Height) / 2, wanted.Width, wanted.Height);
@@ -350,6 +354,7 @@ internal sealed class MainForm : Form
     /// Only the minimum size is recomputed on a DPI change; the new bounds come from the base
     /// handler. At 120 DPI the minimum is 1100×750.
     /// </summary>
+#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
@@ -357,6 +362,7 @@ internal sealed class MainForm : Form
         MinimumSize = new Size((int)(880 * dpiScale), (int)(600 * dpiScale));
         Canvas.Relayout();
     }
+#endif
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
