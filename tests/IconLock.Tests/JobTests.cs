@@ -1,0 +1,333 @@
+using System.Diagnostics;
+using System.Windows.Forms;
+using IconLock.Core;
+using IconLock.Engine;
+using IconLock.Native;
+using IconLock.UI;
+using Xunit;
+
+namespace IconLock.Tests;
+
+/// <summary>The program's jobs through LockEngine and AppController, on the stand-in desktop.</summary>
+public sealed class JobTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "iconlock-job-" + Guid.NewGuid().ToString("N"));
+    private string DataRoot => Path.Combine(_dir, "data");
+
+    public JobTests()
+    {
+        Directory.CreateDirectory(_dir);
+        var desktop = Path.Combine(_dir, "desktop.json");
+        File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "desktop.json"), desktop);
+        Environment.SetEnvironmentVariable("ICONLOCK_DESKTOP", desktop);
+    }
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    // ----- helpers ---------------------------------------------------------------
+
+    /// <summary>Runs the body on one long-lived UI thread with a message loop, as the program runs.</summary>
+    private static void OnUi(Func<Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        UiThread.Post(async _ =>
+        {
+            try { await body(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        }, null);
+        Assert.True(done.Task.Wait(TimeSpan.FromSeconds(40)), "timed out");
+        done.Task.GetAwaiter().GetResult();
+    }
+
+    private static readonly SynchronizationContext UiThread = StartUiThread();
+
+    private static SynchronizationContext StartUiThread()
+    {
+        SynchronizationContext? context = null;
+        var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            context = new WindowsFormsSynchronizationContext();
+            SynchronizationContext.SetSynchronizationContext(context);
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return context!;
+    }
+
+    private static async Task Until(Func<bool> condition, int ms = 10000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > ms) throw new TimeoutException("condition not reached");
+            await Task.Delay(50);
+        }
+    }
+
+    private LockEngine Engine(Action<AppSettings>? change = null)
+    {
+        var store = new DataStore(DataRoot);
+        var settings = store.LoadSettings();
+        change?.Invoke(settings);
+        return new LockEngine(store, settings);
+    }
+
+    private static void Desk(Action<DesktopFile> change)
+    {
+        var file = DesktopFile.Load();
+        change(file);
+        file.Save();
+    }
+
+    private static LiveIcon DeskIcon(string key) => DesktopFile.Load().Desktop.Icons.Single(i => i.Key == key);
+
+    private static async Task<DesktopLayout> Saved(LockEngine e)
+    {
+        var (_, layout, _) = await e.PrepareSaveAsync();
+        e.CommitSave(layout);
+        return layout;
+    }
+
+    // ----- 1. start, 7. monitors ---------------------------------------------------
+
+    [Fact]
+    public void FirstStart_CapturesTheDesktop_OnceOnly_AndListsTheMonitors() => OnUi(async () =>
+    {
+        using var e = Engine();
+        var first = await e.InitialCaptureAsync();
+
+        Assert.Equal(7, first!.Count);
+        Assert.Equal(7, e.CurrentLayout!.Icons.Count);
+        Assert.Equal(["Monitor A", "Monitor B"], e.Monitors.Select(m => m.Name));
+        Assert.Single(new DataStore(DataRoot).LoadKnownConfigurations());
+        Assert.Null(await e.InitialCaptureAsync());
+    });
+
+    // ----- 2. save ---------------------------------------------------------------------
+
+    [Fact]
+    public void Save_RefusesAnEmptyDesktop_FlagsALargeDrop_AndKeepsTheOldFile() => OnUi(async () =>
+    {
+        using var e = Engine();
+        await Saved(e);
+
+        Desk(f => f.Desktop.Icons.RemoveRange(2, 5));
+        var (ok, layout, verdict) = await e.PrepareSaveAsync();
+        Assert.True(ok.Success);
+        Assert.Equal(SaveVerdict.SuspiciousDrop, verdict);
+        e.CommitSave(layout);
+        Assert.Equal(2, e.CurrentLayout!.Icons.Count);
+        Assert.Equal(7, new DataStore(DataRoot).ListBackups().First().IconCount);
+
+        Desk(f => f.Desktop.Icons.Clear());
+        Assert.Equal(SaveVerdict.Empty, (await e.PrepareSaveAsync()).Item3);
+    });
+
+    // ----- 3. restore ------------------------------------------------------------------
+
+    [Fact]
+    public void Restore_PutsMovedIconsBack_ThenFindsEverythingInPlace() => OnUi(async () =>
+    {
+        using var e = Engine();
+        await Saved(e);
+        Desk(f => { var i = f.Desktop.Icons.Single(x => x.Key == "Notes.txt"); i.X = 700; i.Y = 500; });
+
+        var (result, plan, _) = await e.RestoreNowAsync(false);
+
+        Assert.True(result.Success);
+        Assert.Null(plan);
+        Assert.Equal(1, result.Count);
+        Assert.Equal((21, 202), (DeskIcon("Notes.txt").X, DeskIcon("Notes.txt").Y));
+        Assert.Equal(Strings.T("msg.nothing"), (await e.RestoreNowAsync(false)).result.Message);
+    });
+
+    [Fact]
+    public void Restore_OnAnUnknownMonitorSet_OnlyMovesIconsOnMatchingMonitors_WhenAllowed() => OnUi(async () =>
+    {
+        using var e = Engine();
+        await Saved(e);
+        Desk(f =>
+        {
+            f.Monitors[1].Bounds = RectI.FromSize(1920, 0, 2560, 1440);
+            foreach (var i in f.Desktop.Icons) i.Y += 300;
+        });
+
+        var (asked, plan, matching) = await e.RestoreNowAsync(false);
+        Assert.False(asked.Success);
+        Assert.Equal(1, matching);
+        Assert.Equal(5, plan.Moves.Count);               // the icons of monitor A
+        Assert.Equal(502, DeskIcon("Notes.txt").Y);       // nothing moved before the user agrees
+
+        var done = await e.ApplyPartialAsync(plan);
+        Assert.Equal(5, done.Count);
+        Assert.Equal((202, 302), (DeskIcon("Notes.txt").Y, DeskIcon("Budget.xlsx").Y));
+    });
+
+    [Fact]
+    public void Restore_ReportsAutoArrange_AndAnUnreachableDesktop() => OnUi(async () =>
+    {
+        using var e = Engine();
+        await Saved(e);
+        Desk(f => f.Desktop.AutoArrange = true);
+        Assert.Equal(Strings.T("msg.autoArrange"), (await e.RestoreNowAsync(false)).result.Message);
+
+        File.WriteAllText(DesktopFile.FilePath, "not json");
+        var (unreachable, _, _) = await e.RestoreNowAsync(false);
+        Assert.False(unreachable.Success);
+        Assert.StartsWith(Strings.F("msg.explorer", "").Trim(), unreachable.Message);
+    });
+
+    // ----- 4. the lock -----------------------------------------------------------------
+
+    [Fact]
+    public void Lock_PutsAnIconThatWindowsMovedBack_AfterTheDelay() => OnUi(async () =>
+    {
+        using var e = Engine(s => s.RestoreDelaySeconds = 1);
+        await Saved(e);
+        e.Enable(true);
+        await Until(() => e.State == LockState.Locked);
+
+        var moved = DateTime.UtcNow;
+        Desk(f => f.Desktop.Icons[0].X = 900);
+        await Until(() => e.State == LockState.Pending);
+        await Until(() => e.RestoredCount == 1);
+
+        Assert.True(DateTime.UtcNow - moved >= TimeSpan.FromSeconds(1));
+        Assert.Equal(21, DesktopFile.Load().Desktop.Icons[0].X);
+    });
+
+    [Fact]
+    public void Lock_WaitsWhileAButtonIsHeld() => OnUi(async () =>
+    {
+        using var e = Engine(s => s.RestoreDelaySeconds = 1);
+        await Saved(e);
+        e.Enable(true);
+        await Until(() => e.State == LockState.Locked);
+
+        Desk(f => { f.ButtonDown = true; f.Desktop.Icons[0].X = 900; });
+        await Until(() => e.State == LockState.Dragging);
+        await Task.Delay(1500);
+        Assert.Equal(900, DesktopFile.Load().Desktop.Icons[0].X);
+    });
+
+    [Fact]
+    public void Lock_AdoptsTheUsersOwnDrag_AndNewIcons() => OnUi(async () =>
+    {
+        using var e = Engine(s => s.RestoreDelaySeconds = 1);
+        await Saved(e);
+        e.Enable(true);
+        await Until(() => e.State == LockState.Locked);
+
+        Desk(f =>
+        {
+            var notes = f.Desktop.Icons.Single(i => i.Key == "Notes.txt");
+            notes.X = 600;
+            notes.Selected = true;
+            f.MouseUpUtc = DateTime.UtcNow;
+            f.Desktop.Icons.Add(new LiveIcon { Key = "Setup.lnk", Name = "Setup", X = 96, Y = 102 });
+        });
+        await Until(() => e.CurrentLayout!.Icons.Any(i => i.Key == "Setup.lnk")
+                          && e.CurrentLayout.Icons.Single(i => i.Key == "Notes.txt").X == 600);
+        await Task.Delay(1500);
+        Assert.Equal(600, DeskIcon("Notes.txt").X);     // adopted, not put back
+    });
+
+    [Fact]
+    public void Lock_DropsAnIconGoneForThreeChecks_AndSettlesOnAMonitorChange() => OnUi(async () =>
+    {
+        using var e = Engine();
+        await Saved(e);
+        Desk(f => f.Desktop.Icons.RemoveAll(i => i.Key == "Photos"));
+        for (int n = 0; n < 6 && e.CurrentLayout!.Icons.Any(i => i.Key == "Photos"); n++) await e.CheckAsync();
+        Assert.DoesNotContain(e.CurrentLayout!.Icons, i => i.Key == "Photos");
+
+        Desk(f => f.Monitors.RemoveAt(1));
+        await e.CheckAsync();
+        Assert.Equal(LockState.Waiting, e.State);
+    });
+
+    // ----- 5. profiles, 6. saved configurations, 9. backups --------------------------------
+
+    [Fact]
+    public void Profiles_AddRenameSwitchDelete_ButNeverTheLast() => OnUi(async () =>
+    {
+        using (var e = Engine())
+        {
+            var standard = e.ActiveProfile;
+            await Saved(e);
+            var work = e.AddProfile("Work");
+            Assert.Same(work, e.ActiveProfile);
+            Assert.Null(e.CurrentLayout);
+            e.RenameProfile(work, "Office");
+            e.SelectProfile(standard);
+            Assert.NotNull(e.CurrentLayout);
+        }
+        using (var again = Engine())
+        {
+            Assert.Equal(["Standaard", "Office"], again.Profiles.Select(p => p.Name));
+            Assert.True(again.DeleteProfile(again.Profiles[1]));
+            Assert.False(again.DeleteProfile(again.Profiles[0]));
+            Assert.Single(again.Profiles);
+        }
+    });
+
+    [Fact]
+    public void DeletingASavedConfiguration_AndRestoringABackup_BringsItBack() => OnUi(async () =>
+    {
+        var store = new DataStore(DataRoot);
+        using var e = new LockEngine(store, store.LoadSettings());
+        var layout = await Saved(e);
+        e.DeleteConfigLayout(layout.ConfigKey);
+        Assert.Empty(e.ActiveProfile.Layouts);
+
+        var backup = store.ListBackups(e.ActiveProfile.Id).First(b => b.LayoutCount == 1);
+        e.ReloadAfterBackupRestore(store.RestoreBackup(backup)!);
+        Assert.Equal(7, e.CurrentLayout!.Icons.Count);
+    });
+
+    // ----- 8. settings, 10. status -------------------------------------------------------
+
+    [Fact]
+    public void Settings_AreAppliedAtOnce_AndKeptOverARestart() => OnUi(() =>
+    {
+        var app = new AppController(false, DataRoot, preview: true);
+        try
+        {
+            app.SetDelay(5);
+            app.SetSetting(s => s.AdoptNewIcons = false);
+            app.SetTheme("light");
+            app.SetLanguage("en");
+            Assert.False(Theme.P.Dark);
+            Assert.Equal("Locked", Strings.T("state.locked"));
+            app.SetStartWithWindows(true, (m, _) => throw new Exception(m));
+            Assert.True(app.StartWithWindows);
+            app.SetStartWithWindows(false, (m, _) => throw new Exception(m));
+            Assert.False(app.StartWithWindows);
+
+            var kept = new DataStore(DataRoot).LoadSettings();
+            Assert.Equal((5, false, "light", "en"), (kept.RestoreDelaySeconds, kept.AdoptNewIcons, kept.Theme, kept.Language));
+        }
+        finally
+        {
+            app.ExitApp();
+            Theme.Apply("dark");
+            Strings.Language = "nl";
+        }
+        return Task.CompletedTask;
+    });
+
+    [Fact]
+    public void Status_FollowsTheEngineState() => OnUi(() =>
+    {
+        using var e = Engine();
+        e.SetPreview(null, LockState.Paused, 0);
+        Assert.Equal((Strings.T("state.paused"), Strings.T("tag.check")), (UiState.StatusText(e), UiState.Tag(e)));
+        e.SetPreview(null, LockState.Locked, 0);
+        Assert.Equal((Strings.T("state.locked"), Theme.P.On), (UiState.StatusText(e), UiState.Sig(e)));
+        return Task.CompletedTask;
+    });
+}
