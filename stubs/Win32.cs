@@ -1,21 +1,13 @@
 // Stand-in for Windows' desktop (not Windows code). Hooks are remembered; while one is installed a
 // timer on the UI thread watches the ICONLOCK_DESKTOP file: a changed file raises the WinEvent
 // callback for the desktop list view, a newer mouseUpUtc a WM_LBUTTONUP on the desktop.
+using System.Text.Json;
+using IconLock.Core;
+
 namespace IconLock.Native;
 
-internal static class Win32
+internal static partial class Win32
 {
-    public const int SPI_SETWORKAREA = 0x002F;
-    public const int PBT_APMRESUMESUSPEND = 0x0007, PBT_APMRESUMEAUTOMATIC = 0x0012;
-    public const uint EVENT_OBJECT_CREATE = 0x8000, EVENT_OBJECT_REORDER = 0x8004;
-    public const uint WINEVENT_OUTOFCONTEXT = 0x0000, WINEVENT_SKIPOWNPROCESS = 0x0002;
-    public const int WH_MOUSE_LL = 14;
-    public const int WM_LBUTTONUP = 0x0202, WM_RBUTTONUP = 0x0205;
-    public const uint GA_ROOT = 2;
-
-    public delegate void WinEventDelegate(IntPtr hWinEventHook, uint eventType, IntPtr hwnd, int idObject, int idChild, uint dwEventThread, uint dwmsEventTime);
-    public delegate IntPtr LowLevelMouseProc(int nCode, IntPtr wParam, IntPtr lParam);
-
     private static readonly Dictionary<IntPtr, WinEventDelegate> WinEventHooks = new();
     private static readonly Dictionary<IntPtr, LowLevelMouseProc> MouseHooks = new();
     private static int _nextHook = 0x100;
@@ -75,7 +67,7 @@ internal static class Win32
         try
         {
             var text = File.ReadAllText(DesktopFile.FilePath);
-            return (text, DesktopFile.Load().MouseUpUtc);
+            return (text, JsonSerializer.Deserialize<DesktopFile>(text, DataStore.Json)?.MouseUpUtc);
         }
         catch { return (null, null); }
     }

@@ -92,6 +92,16 @@ public sealed class JobTests : IDisposable
         return layout;
     }
 
+    /// <summary>An engine with a saved layout, its lock on and settled, restoring after one second.</summary>
+    private async Task<LockEngine> Locked()
+    {
+        var e = Engine(s => s.RestoreDelaySeconds = 1);
+        await Saved(e);
+        e.Enable(true);
+        await Until(() => e.State == LockState.Locked);
+        return e;
+    }
+
     // ----- 1. start, 7. monitors ---------------------------------------------------
 
     [Fact]
@@ -186,10 +196,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Lock_PutsAnIconThatWindowsMovedBack_AfterTheDelay() => OnUi(async () =>
     {
-        using var e = Engine(s => s.RestoreDelaySeconds = 1);
-        await Saved(e);
-        e.Enable(true);
-        await Until(() => e.State == LockState.Locked);
+        using var e = await Locked();
 
         var moved = DateTime.UtcNow;
         Desk(f => f.Desktop.Icons[0].X = 900);
@@ -203,10 +210,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Lock_WaitsWhileAButtonIsHeld() => OnUi(async () =>
     {
-        using var e = Engine(s => s.RestoreDelaySeconds = 1);
-        await Saved(e);
-        e.Enable(true);
-        await Until(() => e.State == LockState.Locked);
+        using var e = await Locked();
 
         Desk(f => { f.ButtonDown = true; f.Desktop.Icons[0].X = 900; });
         await Until(() => e.State == LockState.Dragging);
@@ -217,10 +221,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Lock_AdoptsTheUsersOwnDrag_AndNewIcons() => OnUi(async () =>
     {
-        using var e = Engine(s => s.RestoreDelaySeconds = 1);
-        await Saved(e);
-        e.Enable(true);
-        await Until(() => e.State == LockState.Locked);
+        using var e = await Locked();
 
         Desk(f =>
         {
