@@ -117,6 +117,19 @@ public sealed class JobTests : IDisposable
         Assert.Null(await e.InitialCaptureAsync());
     });
 
+    [Fact]
+    public void AfterSignIn_TheLayoutIsPutBack_OnceTheDesktopIsStable() => OnUi(async () =>
+    {
+        using var e = Engine();
+        await Saved(e);
+        Desk(f => f.Desktop.Icons[0].Y = 800);
+
+        await e.AutoRestoreAfterLogonAsync();
+
+        Assert.Equal(2, DesktopFile.Load().Desktop.Icons[0].Y);
+        Assert.Equal(1, e.RestoredCount);
+    });
+
     // ----- 2. save ---------------------------------------------------------------------
 
     [Fact]

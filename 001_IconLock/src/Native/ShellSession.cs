@@ -24,7 +24,8 @@ internal sealed class ShellSession
     public ShellSession()
     {
         var windows = (IShellWindows)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39"))!)!;
-        object loc = CSIDL_DESKTOP, root = Type.Missing;
+        // The desktop's location as VT_I4, the root as VT_EMPTY.
+        object loc = CSIDL_DESKTOP, root = null!;
         var disp = windows.FindWindowSW(ref loc, ref root, SWC_DESKTOP, out _, SWFO_NEEDDISPATCH)
                    ?? throw new InvalidOperationException("desktop window not found");
         var sid = SID_STopLevelBrowser;

@@ -27,7 +27,11 @@ internal sealed class XDialog : Form
         var cancel = _canvas.Add(new ActionBtn(() => Strings.T(ask ? "btn.cancel" : "btn.no"), null, BtnKind.Outline, () => Close(DialogResult.Cancel)));
         if (ask)
         {
-            _input = new TextBox { Text = initial, BorderStyle = BorderStyle.FixedSingle, Font = new Font(Fonts.UiFamily, 11f) };
+            _input = new TextBox
+            {
+                Text = initial, BorderStyle = BorderStyle.FixedSingle, Font = new Font(Fonts.UiFamily, 11f),
+                BackColor = Theme.P.Tile, ForeColor = Theme.P.Ink,
+            };
             _input.SelectAll();
             _canvas.Controls.Add(_input);
         }
@@ -45,15 +49,6 @@ internal sealed class XDialog : Form
             ok.Bounds = new RectangleF(w - 24 - 230, by, 110, 38);
         };
         ClientSize = new Size((int)(w * s), (int)((y + (_input != null ? 48 : 4) + 38 + 24) * s));
-        Theme.Changed += ApplyColours;
-        ApplyColours();
-    }
-
-    private void ApplyColours()
-    {
-        if (_input == null) return;
-        _input.BackColor = Theme.P.Tile;
-        _input.ForeColor = Theme.P.Ink;
     }
 
     private void Close(DialogResult result)
@@ -73,12 +68,6 @@ internal sealed class XDialog : Form
         base.OnKeyDown(e);
         if (e.KeyCode == Keys.Escape) Close(DialogResult.Cancel);
         else if (e.KeyCode == Keys.Enter && _input != null && _input.Focused) { e.SuppressKeyPress = true; Close(DialogResult.OK); }
-    }
-
-    protected override void Dispose(bool disposing)
-    {
-        if (disposing) Theme.Changed -= ApplyColours;
-        base.Dispose(disposing);
     }
 
     private static DialogResult Run(XDialog dlg, Form? owner)
