@@ -350,11 +350,11 @@ internal sealed class MainForm : Form
     public void ApplyTitleBar() => Win32.StyleTitleBar(Handle, Theme.P.Dark,
         Theme.ToBgr(Theme.P.BgTop), Theme.ToBgr(Theme.P.Ink));
 
+#if !MONO
     /// <summary>
     /// Only the minimum size is recomputed on a DPI change; the new bounds come from the base
     /// handler. At 120 DPI the minimum is 1100×750.
     /// </summary>
-#if !MONO
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
