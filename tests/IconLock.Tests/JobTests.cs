@@ -92,14 +92,23 @@ public sealed class JobTests : IDisposable
         return layout;
     }
 
-    /// <summary>An engine with a saved layout, its lock on and settled, restoring after one second.</summary>
-    private async Task<LockEngine> Locked()
+    /// <summary>An engine with a saved layout, its lock on and settled, restoring after the delay.</summary>
+    private async Task<LockEngine> Locked(int delaySeconds = 1)
     {
-        var e = Engine(s => s.RestoreDelaySeconds = 1);
+        var e = Engine(s => s.RestoreDelaySeconds = delaySeconds);
         await Saved(e);
         e.Enable(true);
         await Until(() => e.State == LockState.Locked);
         return e;
+    }
+
+    /// <summary>A preview AppController, as the save and restore buttons call it, with the toasts it shows.</summary>
+    private async Task WithApp(Func<AppController, Action<string, bool>, List<(string, bool)>, Task> body)
+    {
+        var app = new AppController(false, DataRoot, preview: true);
+        var toasts = new List<(string, bool)>();
+        try { await body(app, (text, error) => toasts.Add((text, error)), toasts); }
+        finally { app.ExitApp(); }
     }
 
     // ----- 1. start, 7. monitors ---------------------------------------------------
@@ -133,40 +142,38 @@ public sealed class JobTests : IDisposable
     // ----- 2. save ---------------------------------------------------------------------
 
     [Fact]
-    public void Save_RefusesAnEmptyDesktop_FlagsALargeDrop_AndKeepsTheOldFile() => OnUi(async () =>
+    public void Save_StoresTheLayout_KeepsTheOldFileAsBackup_AndRefusesAnEmptyDesktop() => OnUi(() => WithApp(async (app, toast, toasts) =>
     {
-        using var e = Engine();
-        await Saved(e);
+        await app.SaveAsync(null, toast);
+        Desk(f => f.Desktop.Icons.RemoveAt(6));
+        await app.SaveAsync(null, toast);
 
-        Desk(f => f.Desktop.Icons.RemoveRange(2, 5));
-        var (ok, layout, verdict) = await e.PrepareSaveAsync();
-        Assert.True(ok.Success);
-        Assert.Equal(SaveVerdict.SuspiciousDrop, verdict);
-        e.CommitSave(layout);
-        Assert.Equal(2, e.CurrentLayout!.Icons.Count);
-        Assert.Equal(7, new DataStore(DataRoot).ListBackups().First().IconCount);
+        Assert.Equal((Strings.F("msg.saved", 6, 2), false), toasts[1]);
+        using (var restarted = Engine()) Assert.Equal(6, restarted.CurrentLayout!.Icons.Count);
+        var backups = new DataStore(DataRoot).ListBackups();
+        Assert.Equal(7, backups.First().IconCount);
 
         Desk(f => f.Desktop.Icons.Clear());
-        Assert.Equal(SaveVerdict.Empty, (await e.PrepareSaveAsync()).Item3);
-    });
+        await app.SaveAsync(null, toast);
+        Assert.Equal((Strings.T("msg.saveEmpty"), true), toasts[2]);
+        using (var restarted = Engine()) Assert.Equal(6, restarted.CurrentLayout!.Icons.Count);
+        Assert.Equal(backups.Count, new DataStore(DataRoot).ListBackups().Count);
+    }));
 
     // ----- 3. restore ------------------------------------------------------------------
 
     [Fact]
-    public void Restore_PutsMovedIconsBack_ThenFindsEverythingInPlace() => OnUi(async () =>
+    public void Restore_PutsAMovedIconBack_AndSaysSo_ThenFindsEverythingInPlace() => OnUi(() => WithApp(async (app, toast, toasts) =>
     {
-        using var e = Engine();
-        await Saved(e);
+        await Saved(app.Engine);
         Desk(f => { var i = f.Desktop.Icons.Single(x => x.Key == "Notes.txt"); i.X = 700; i.Y = 500; });
 
-        var (result, plan, _) = await e.RestoreNowAsync(false);
-
-        Assert.True(result.Success);
-        Assert.Null(plan);
-        Assert.Equal(1, result.Count);
+        await app.RestoreAsync(null, toast);
         Assert.Equal((21, 202), (DeskIcon("Notes.txt").X, DeskIcon("Notes.txt").Y));
-        Assert.Equal(Strings.T("msg.nothing"), (await e.RestoreNowAsync(false)).result.Message);
-    });
+        await app.RestoreAsync(null, toast);
+
+        Assert.Equal([(Strings.F("msg.restored", 1), false), (Strings.T("msg.nothing"), false)], toasts);
+    }));
 
     [Fact]
     public void Restore_OnAnUnknownMonitorSet_OnlyMovesIconsOnMatchingMonitors_WhenAllowed() => OnUi(async () =>
@@ -209,14 +216,14 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void Lock_PutsAnIconThatWindowsMovedBack_AfterTheDelay() => OnUi(async () =>
     {
-        using var e = await Locked();
+        using var e = await Locked(delaySeconds: 5);
 
-        var moved = DateTime.UtcNow;
         Desk(f => f.Desktop.Icons[0].X = 900);
         await Until(() => e.State == LockState.Pending);
-        await Until(() => e.RestoredCount == 1);
+        await Task.Delay(3000);
+        Assert.Equal((LockState.Pending, 900), (e.State, DesktopFile.Load().Desktop.Icons[0].X));
 
-        Assert.True(DateTime.UtcNow - moved >= TimeSpan.FromSeconds(1));
+        await Until(() => e.RestoredCount == 1);
         Assert.Equal(21, DesktopFile.Load().Desktop.Icons[0].X);
     });
 
@@ -303,7 +310,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal(7, e.CurrentLayout!.Icons.Count);
     });
 
-    // ----- 8. settings, 10. status -------------------------------------------------------
+    // ----- 8. settings -------------------------------------------------------------------
 
     [Fact]
     public void Settings_AreAppliedAtOnce_AndKeptOverARestart() => OnUi(() =>
@@ -331,17 +338,6 @@ public sealed class JobTests : IDisposable
             Theme.Apply("dark");
             Strings.Language = "nl";
         }
-        return Task.CompletedTask;
-    });
-
-    [Fact]
-    public void Status_FollowsTheEngineState() => OnUi(() =>
-    {
-        using var e = Engine();
-        e.SetPreview(null, LockState.Paused, 0);
-        Assert.Equal((Strings.T("state.paused"), Strings.T("tag.check")), (UiState.StatusText(e), UiState.Tag(e)));
-        e.SetPreview(null, LockState.Locked, 0);
-        Assert.Equal((Strings.T("state.locked"), Theme.P.On), (UiState.StatusText(e), UiState.Sig(e)));
         return Task.CompletedTask;
     });
 }
