@@ -508,9 +508,10 @@ internal sealed class AppController : ApplicationContext
         _sysWindow?.DestroyHandle();
         _flyout?.Dispose();
         if (_main != null) { _main.Close(); _main.Dispose(); }
-        // Wakes the signal thread, which sees Exiting and returns. Errors are swallowed because
-        // the handle may already be closed at this point.
-        try { _exitEvent?.Set(); } catch { }
+        // Wakes the signal thread, which sees Exiting and returns. After an exit signal that thread
+        // has ended already, and a set event would be left for the next copy to consume. Errors are
+        // swallowed because the handle may already be closed at this point.
+        if (_eventThread?.IsAlive == true) try { _exitEvent?.Set(); } catch { }
         ExitThread();
     }
 

@@ -278,8 +278,11 @@ public static class LayoutLogic
         // remove counters of keys that are back
         foreach (var k in missingCounter.Keys.Where(k => !missing.Contains(k)).ToList())
             missingCounter.Remove(k);
-        foreach (var k in missing)
-            missingCounter[k] = missingCounter.TryGetValue(k, out int n) ? n + 1 : 1;
+        // Checks where at least half is missing are not counted, so icons still loading after
+        // such a period do not arrive stale.
+        if (missing.Count * 2 < layoutCount)
+            foreach (var k in missing)
+                missingCounter[k] = missingCounter.TryGetValue(k, out int n) ? n + 1 : 1;
         // Example: layoutCount 10 with 5 missing returns nothing; with 4 missing, keys seen
         // missing requiredChecks times are returned.
         if (missing.Count == 0 || missing.Count * 2 >= layoutCount) return new List<string>();

@@ -108,6 +108,11 @@ public class LayoutLogicTests
         var half = new RestorePlan();
         foreach (var k in new[] { "a", "b", "c", "d", "e" }) half.MissingOnDesktop.Add(k);
         for (int i = 0; i < 4; i++) Assert.Empty(LayoutLogic.StaleKeys(half, 10, counter));
+
+        // Most icons return while a few still load: those few are counted from here on.
+        var few = new RestorePlan();
+        foreach (var k in new[] { "d", "e" }) few.MissingOnDesktop.Add(k);
+        Assert.Empty(LayoutLogic.StaleKeys(few, 10, counter));
     }
 
     [Fact]

@@ -634,7 +634,7 @@ internal sealed class LockEngine : IDisposable
             if (!stable)
             {
                 // Still animating / Explorer is rearranging: measure the delay from a stable reading
-                _deviationSince ??= now;
+                _deviationSince = null;
                 SetPending();
                 ScheduleCheck(TimeSpan.FromMilliseconds(900));
                 return;
