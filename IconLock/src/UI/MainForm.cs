@@ -264,11 +264,11 @@ internal sealed class MainForm : Form
         {
             _secProfile.Bounds = new RectangleF(rx, y, rw, 16); y += 24;
             // Leaves 144 units for three 40-wide square buttons with 8-unit gaps (8+40+8+40+8+40).
-            float py = rw - 144;
-            _profilePick.Bounds = new RectangleF(rx, y, py, 40);
-            _profileNew.Bounds = new RectangleF(rx + py + 8, y, 40, 40);
-            _profileRename.Bounds = new RectangleF(rx + py + 56, y, 40, 40);
-            _profileDelete.Bounds = new RectangleF(rx + py + 104, y, 40, 40);
+            float pickW = rw - 144;
+            _profilePick.Bounds = new RectangleF(rx, y, pickW, 40);
+            _profileNew.Bounds = new RectangleF(rx + pickW + 8, y, 40, 40);
+            _profileRename.Bounds = new RectangleF(rx + pickW + 56, y, 40, 40);
+            _profileDelete.Bounds = new RectangleF(rx + pickW + 104, y, 40, 40);
             y += 66;
 
             _secConfigs.Bounds = new RectangleF(rx, y, rw, 16); y += 24;

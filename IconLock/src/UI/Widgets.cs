@@ -280,7 +280,7 @@ internal sealed class SwitchWidget : Widget
         }
         // The tween lasts 500ms. Progress is clamped to 0..1 before easing, so late paints hold
         // the end position.
-        float elapsed = (float)(Environment.TickCount64 - _start) / 500f;
+        float elapsed = (Environment.TickCount64 - _start) / 500f;
         _pos = _from + (_to - _from) * Anim.BackOut(Math.Clamp(elapsed, 0, 1));
 
         float r2 = r.Height / 2f;
